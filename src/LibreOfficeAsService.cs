@@ -52,10 +52,11 @@ public class LibreOfficeAsService(
         TempFileInfoActivity? output = null;
         string? sourcefile = null;
         string? target = null;
-        if (!PathHelpers.DirectoryExists(directory))
+        if (!PathHelpers.DirectoryExists(options.LibreOfficeSharedPath))
         {
             throw new Exception("Shared directory does not exist");
         }
+        Directory.CreateDirectory(directory);
         try
         {
             // In order not to mess up directory
@@ -155,10 +156,11 @@ public class LibreOfficeAsService(
         string? sourcefile = null;
         string? comparefile = null;
         string? target = null;
-        if (!PathHelpers.DirectoryExists(directory))
+        if (!PathHelpers.DirectoryExists(options.LibreOfficeSharedPath))
         {
             throw new Exception("Shared directory does not exist");
         }
+        Directory.CreateDirectory(directory);
         try
         {
             // In order not to mess up directory
