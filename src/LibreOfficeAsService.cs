@@ -49,9 +49,6 @@ public class LibreOfficeAsService(
         // query.
         var id = Guid.NewGuid().ToString();
         var directory = PathHelpers.Normalize(options.LibreOfficeSharedPath, id);
-        TempFileInfoActivity? output = null;
-        string? sourcefile = null;
-        string? target = null;
         if (!PathHelpers.DirectoryExists(options.LibreOfficeSharedPath))
         {
             throw new Exception("Shared directory does not exist");
@@ -61,7 +58,7 @@ public class LibreOfficeAsService(
         {
             // In order not to mess up directory
             var sourceName = $"source{Path.GetExtension(source.Filename)}";
-            var sourceFilename = sourcefile = PathHelpers.Normalize(
+            var sourceFilename = PathHelpers.Normalize(
                 directory,
                 sourceName);
             Logger?.LogInformation($"Copy source file to {sourceFilename}");
@@ -69,7 +66,7 @@ public class LibreOfficeAsService(
                 sourceFilename,
                 true);
             var targetName = "output.pdf";
-            var targetFilename = target = PathHelpers.Normalize(directory, targetName);
+            var targetFilename = PathHelpers.Normalize(directory, targetName);
             Logger?.LogInformation($"Output file set to {targetFilename}");
             var uri = new UriBuilder($"http://{options.ServiceHostname}/api/convert");
             if (options.ServicePort is not null)
@@ -101,7 +98,7 @@ public class LibreOfficeAsService(
             }
             // The activity is built from the output file before the finally block deletes the
             // folder.
-            output = requestContext.GetService<CmsTemporaryFileService>().CreateTemporaryFileActivity(
+            var output = requestContext.GetService<CmsTemporaryFileService>().CreateTemporaryFileActivity(
                 requestContext,
                 targetFile,
                 Application.PDF,
@@ -153,9 +150,6 @@ public class LibreOfficeAsService(
         // parallel requests apart.
         var id = Guid.NewGuid().ToString();
         var directory = PathHelpers.Normalize(options.LibreOfficeSharedPath, id);
-        string? sourcefile = null;
-        string? comparefile = null;
-        string? target = null;
         if (!PathHelpers.DirectoryExists(options.LibreOfficeSharedPath))
         {
             throw new Exception("Shared directory does not exist");
@@ -165,7 +159,7 @@ public class LibreOfficeAsService(
         {
             // In order not to mess up directory
             var sourceName = $"source{Path.GetExtension(source.Filename)}";
-            var sourceFilename = sourcefile = PathHelpers.Normalize(
+            var sourceFilename = PathHelpers.Normalize(
                 directory,
                 sourceName);
             Logger?.LogInformation($"Copy source file to {sourceFilename}");
@@ -174,13 +168,13 @@ public class LibreOfficeAsService(
             // A distinct base name lets source and compare sit in the same folder even when both
             // uploads share an extension.
             var compareName = $"compare{Path.GetExtension(compare.Filename)}";
-            var compareFilename = comparefile = PathHelpers.Normalize(
+            var compareFilename = PathHelpers.Normalize(
                 directory,
                 compareName);
             Logger?.LogInformation($"Copy compare file to {compareFilename}");
             File.Copy(compare.GetFileInfo(requestContext).FullName, compareFilename);
             var targetName = "output.pdf";
-            var targetFilename = target = PathHelpers.Normalize(directory, targetName);
+            var targetFilename = PathHelpers.Normalize(directory, targetName);
             Logger?.LogInformation($"Output file set to {targetFilename}");
             var uri = new UriBuilder($"http://{options.ServiceHostname}/api/compare");
             if (options.ServicePort is not null)
